@@ -79,7 +79,7 @@ namespace ServerLib
 
             if (!File.Exists(logPath))
                 {
-                logger.Fatal("Could not find SQL Database Log File.  Attempted to locate file from '" + installDir + "\\DepositWiz.mdf'");
+                logger.Fatal("Could not find SQL Database Log File.  Attempted to locate file from '" + installDir + "\\DepositWiz_log.ldf'");
                 throw new FileNotFoundException("Install script could not find the database log.", DatabaseLogFileName);
                 }
 
@@ -189,7 +189,13 @@ namespace ServerLib
 
         public static Version GetDatabaseVersion()
         {
-            return null;
+            logger.Trace("Getting database version");
+
+            SqlConnection conn = OpenDatabaseConnection(GetLocalServerConnString(false));
+            Version version = new Version(conn.ServerVersion);
+
+            conn.Close();
+            return version;
         }
 
 
