@@ -187,7 +187,8 @@ namespace Stubs
         // A SQL batch: after ALL_HEADERS, led by their length, its text.
         private void UseDatabase(byte[] m, ref string database, BinaryWriter reply)
         {
-            string batch = Encoding.Unicode.GetString(m, BitConverter.ToInt32(m, 0), m.Length - BitConverter.ToInt32(m, 0));
+            int text = BitConverter.ToInt32(m, 0);
+            string batch = Encoding.Unicode.GetString(m, text, m.Length - text);
             Match use = Regex.Match(batch.Trim(), @"^use \[(.*)\]$", RegexOptions.IgnoreCase);
             if (!use.Success)
                 throw new NotSupportedException("this batch: " + batch);
