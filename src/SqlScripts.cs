@@ -159,9 +159,14 @@ namespace ServerLib
             // A null path is sent as an empty string, because a parameter with a null value is not
             // sent to the server.
             cmd.Parameters.AddWithValue("@backupPath", (object)backupPath ?? string.Empty);
-            cmd.ExecuteNonQuery();
-            
-            conn.Close();
+            try
+            {
+                cmd.ExecuteNonQuery();
+            }
+            finally
+            {
+                conn.Close();
+            }
         }
 
 
