@@ -158,7 +158,7 @@ namespace ServerLib
             cmd.CommandText = "BACKUP DATABASE DepositWiz TO DISK = @backupPath WITH FORMAT";
             // A null path is sent as an empty string, because a parameter with a null value is not
             // sent to the server.
-            cmd.Parameters.AddWithValue("@backupPath", (object)backupPath ?? string.Empty);
+            cmd.Parameters.AddWithValue("@backupPath", backupPath ?? string.Empty);
             try
             {
                 cmd.ExecuteNonQuery();
@@ -301,9 +301,7 @@ namespace ServerLib
 
             logger.Info("Found Local Machine Name {0}", internalServerName);
 
-            SqlDataSourceEnumerator instance = SqlDataSourceEnumerator.Instance;
-
-            DataTable dataSources = instance.GetDataSources();
+            DataTable dataSources = SqlDataSourceEnumerator.Instance.GetDataSources();
 
             // An empty enumeration returns null rather than throwing, so callers must handle a
             // null connection string.
