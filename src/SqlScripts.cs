@@ -86,11 +86,11 @@ namespace ServerLib
             logger.Info("Getting Network Service Security Identifier (SID).");
             // Built from the well-known SID rather than an account name, so the rule does not
             // depend on the localized name of the account.
-            SecurityIdentifier svcNetworkSid = new SecurityIdentifier(WellKnownSidType.NetworkServiceSid, null);
+            SecurityIdentifier networkServiceSid = new SecurityIdentifier(WellKnownSidType.NetworkServiceSid, null);
 
             logger.Info("Creating Network Service Access Rule with: File System Rights = Full Control; Access Type = Allow");
             FileSystemAccessRule nsFileRule = new FileSystemAccessRule(
-                svcNetworkSid,
+                networkServiceSid,
                 FileSystemRights.FullControl,
                 AccessControlType.Allow
                 );
@@ -297,9 +297,9 @@ namespace ServerLib
 
             // Upper-cased so it can be compared with the upper-cased server names from the
             // enumerator.
-            string internalServerName = Environment.MachineName.ToUpper();
+            string localMachineName = Environment.MachineName.ToUpper();
 
-            logger.Info("Found Local Machine Name {0}", internalServerName);
+            logger.Info("Found Local Machine Name {0}", localMachineName);
 
             DataTable dataSources = SqlDataSourceEnumerator.Instance.GetDataSources();
 
@@ -326,7 +326,7 @@ namespace ServerLib
                 // Both names were upper-cased above, so this match ignores case. If several rows
                 // match, the last one wins; if none match, null is returned even though sources
                 // were found.
-                if (serverName.Equals(internalServerName) && instanceName.Equals("DEPOSITWIZ"))
+                if (serverName.Equals(localMachineName) && instanceName.Equals("DEPOSITWIZ"))
                 {
                     logger.Info("Found DEPOSITWIZ SQL Instance.... attempting to configure");
                     if (useSAaccount)
